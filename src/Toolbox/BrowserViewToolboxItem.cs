@@ -45,6 +45,24 @@ namespace RenlaBex.DotNetBrowser.WinForms.VSIX.Toolbox
         }
 
         /// <summary>
+        /// Creates the locked Toolbox item of <c>DotNetBrowser.WinForms.BrowserView</c>, shown to WinForms designers only.
+        /// </summary>
+        internal static BrowserViewToolboxItem Create()
+        {
+            ThreadHelper.ThrowIfNotOnUIThread("Create");
+            var item = new BrowserViewToolboxItem
+            {
+                TypeName = "DotNetBrowser.WinForms.BrowserView",
+                AssemblyName = new AssemblyName("DotNetBrowser.WinForms"),
+                DisplayName = "BrowserView",
+                Bitmap = LoadBitmap(),
+                Filter = new[] { new ToolboxItemFilterAttribute("System.Windows.Forms") }
+            };
+            item.Lock();
+            return item;
+        }
+
+        /// <summary>
         /// Needed for deserialization, because the item is marked Serializable.
         /// </summary>
         private BrowserViewToolboxItem(SerializationInfo info, StreamingContext context)
