@@ -2,7 +2,6 @@
 // project file, its references named by Include with their HintPath, as the extension reads them.
 using System.Collections;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
 using System.Xml.Linq;
 using EnvDTE;
