@@ -307,7 +307,7 @@ namespace RenlaBex.DotNetBrowser.WinForms.VSIX.Toolbox
                 {
                     // The bitmap is copied so it doesn't depend on the stream, which is disposed
                     // on return.
-                    return new Bitmap((Image)image);
+                    return new Bitmap(image);
                 }
             }
         }

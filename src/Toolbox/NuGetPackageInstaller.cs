@@ -56,7 +56,7 @@ namespace RenlaBex.DotNetBrowser.WinForms.VSIX.Toolbox
                         ?? throw new InvalidOperationException("The NuGet package installer isn't available.");
                     // The install can take long, so it runs off the UI thread.
                     await TaskScheduler.Default;
-                    installer.InstallPackage(null, project, PackageId, (string)null, false);
+                    installer.InstallPackage(null, project, PackageId, null, false);
                 }
                 catch (Exception ex)
                 {
