@@ -123,8 +123,8 @@ namespace RenlaBex.DotNetBrowser.WinForms.VSIX.Toolbox
             {
                 // Any failure while querying NuGet is treated as no package, so the caller falls
                 // through to installing.
-                var installer = ServiceProvider.GlobalProvider.GetService(typeof(SComponentModel)) as IComponentModel;
-                var packages = installer?.GetService<IVsPackageInstallerServices>();
+                var componentModel = ServiceProvider.GlobalProvider.GetService(typeof(SComponentModel)) as IComponentModel;
+                var packages = componentModel?.GetService<IVsPackageInstallerServices>();
                 return packages != null
                     && packages.GetInstalledPackages(project).Any(IsWinFormsPackage);
             }

@@ -27,7 +27,7 @@ namespace RenlaBex.DotNetBrowser.WinForms.VSIX.Toolbox
             // theme.
             this.SetResourceReference(BackgroundProperty, EnvironmentColors.ToolWindowBackgroundBrushKey);
             this.SetResourceReference(ForegroundProperty, EnvironmentColors.ToolWindowTextBrushKey);
-            var okButton = new Button
+            var hideButton = new Button
             {
                 Content = "_Hide",
                 IsCancel = true,
@@ -35,8 +35,8 @@ namespace RenlaBex.DotNetBrowser.WinForms.VSIX.Toolbox
                 HorizontalAlignment = HorizontalAlignment.Right,
                 Margin = new Thickness(0, 16, 0, 0)
             };
-            okButton.SetResourceReference(StyleProperty, VsResourceKeys.ButtonStyleKey);
-            okButton.Click += (sender, args) => Close();
+            hideButton.SetResourceReference(StyleProperty, VsResourceKeys.ButtonStyleKey);
+            hideButton.Click += (sender, args) => Close();
             Content = new StackPanel
             {
                 Width = 420,
@@ -60,7 +60,7 @@ namespace RenlaBex.DotNetBrowser.WinForms.VSIX.Toolbox
                         IsIndeterminate = true,
                         Height = 6
                     },
-                    okButton
+                    hideButton
                 }
             };
         }
